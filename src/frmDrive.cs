@@ -133,7 +133,7 @@ namespace Sync
                         {
                             try
                             {
-                                if (!Configurationfilepath.Contains(@"\SelSyncServer.config"))
+                                if (Configurationfilepath.Contains(@"\SelSyncServer.config"))
                                 {
                                     File.Delete(Configurationfilepath);
                                     TraceWriter.Write(TraceWriter.TraceType.INFORMATION, "### Root element is missing exception in RemoveSingleEntryFromServerXML.Path is : " + Configurationfilepath);

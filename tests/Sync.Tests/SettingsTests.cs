@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using Sync;
 using Xunit;
 
@@ -19,6 +20,14 @@ namespace Sync.Tests
         private string ConfigPath
         {
             get { return PathEngine.GetSyncConfigFullFilePath(userId); }
+        }
+
+        //runs the call on a thread of its own: a call that never returns fails the test, its error is handed back
+        private static Exception ErrorOf(Action call)
+        {
+            Task task = Task.Run(call);
+            Assert.True(((IAsyncResult)task).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)), "the call never returned");
+            return task.Exception == null ? null : task.Exception.InnerException;
         }
 
         public void Dispose()
@@ -90,6 +99,11 @@ namespace Sync.Tests
             lists.RemoveSingleEntryFromServerXML("/docs/a.txt");
 
             Assert.Equal(new SortedDictionary<string, string> { { "/docs/b.txt", "2" } }, lists.GetServerFullList());
+
+            //a damaged server list is dropped, as reading it does
+            File.WriteAllText(Path.Combine(UserFolder, "SelSyncServer.config"), "");
+            Assert.Null(ErrorOf(() => lists.RemoveSingleEntryFromServerXML("/docs/b.txt")));
+            Assert.Empty(lists.GetServerFullList());
         }
 
         [Fact]
