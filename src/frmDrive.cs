@@ -97,6 +97,8 @@ namespace Sync
 
                 System.Configuration.ExeConfigurationFileMap map = new System.Configuration.ExeConfigurationFileMap();
                 map.ExeConfigFilename = Configurationfilepath;
+                int MaximumRetries = 5;
+                int attempt = 0;
 
                 while (true)
                 {
@@ -129,6 +131,8 @@ namespace Sync
                     }
                     catch (System.Configuration.ConfigurationErrorsException ex)
                     {
+                        if (++attempt >= MaximumRetries)
+                            throw;
                         if (ex.Message.Contains("Root element is missing"))
                         {
                             try
@@ -154,6 +158,8 @@ namespace Sync
                     }
                     catch (Exception)
                     {
+                        if (++attempt >= MaximumRetries)
+                            throw;
                         config = null;
                         System.Threading.Thread.Sleep(10);
                         Application.DoEvents();
@@ -170,6 +176,8 @@ namespace Sync
 
                 System.Configuration.ExeConfigurationFileMap map = new System.Configuration.ExeConfigurationFileMap();
                 map.ExeConfigFilename = Configurationfilepath;
+                int MaximumRetries = 5;
+                int attempt = 0;
 
                 while (true)
                 {
@@ -202,6 +210,8 @@ namespace Sync
                     }
                     catch (System.Configuration.ConfigurationErrorsException ex)
                     {
+                        if (++attempt >= MaximumRetries)
+                            throw;
                         if (ex.Message.Contains("Root element is missing"))
                         {
                             try
@@ -227,6 +237,8 @@ namespace Sync
                     }
                     catch (Exception)
                     {
+                        if (++attempt >= MaximumRetries)
+                            throw;
                         config = null;
                         System.Threading.Thread.Sleep(10);
                         Application.DoEvents();
@@ -301,6 +313,8 @@ namespace Sync
 
             private static SortedDictionary<string, string> FullListWhereAndWhat(string Configurationfilepath)
             {
+                int MaximumRetries = 5;
+                int attempt = 0;
                 while (true)
                 {
                     System.Configuration.ExeConfigurationFileMap map = new System.Configuration.ExeConfigurationFileMap();
@@ -349,6 +363,8 @@ namespace Sync
                     catch (System.Configuration.ConfigurationErrorsException ex)
                     {
                         TraceWriter.Write(TraceWriter.TraceType.FAILURE, "FullListWhereAndWhat(1) : " + ex.Message + Environment.NewLine + ex.StackTrace);
+                        if (++attempt >= MaximumRetries)
+                            throw;
                         if (ex.Message.Contains("Root element is missing"))
                         {
                             try
@@ -370,6 +386,8 @@ namespace Sync
                     catch (Exception ex)
                     {
                         TraceWriter.Write(TraceWriter.TraceType.FAILURE, "FullListWhereAndWhat(3) : " + ex.Message + Environment.NewLine + ex.StackTrace);
+                        if (++attempt >= MaximumRetries)
+                            throw;
                         System.Threading.Thread.Sleep(10);
                         Application.DoEvents();
                         continue;
@@ -626,6 +644,8 @@ namespace Sync
 
           System.Configuration.ExeConfigurationFileMap map = new System.Configuration.ExeConfigurationFileMap();
           map.ExeConfigFilename = Configurationfilepath;
+          int MaximumRetries = 5;
+          int attempt = 0;
 
           while (true)
           {
@@ -702,6 +722,8 @@ namespace Sync
               }
               catch (System.Configuration.ConfigurationErrorsException ex1)
               {
+                  if (++attempt >= MaximumRetries)
+                      throw;
                  
                   if (ex1.Message.Contains("Root element is missing"))
                   {
@@ -744,6 +766,8 @@ namespace Sync
               }
               catch (Exception )
               {
+                  if (++attempt >= MaximumRetries)
+                      throw;
                   config = null;
                   System.Threading.Thread.Sleep(10);
                   Application.DoEvents();

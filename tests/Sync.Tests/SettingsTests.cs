@@ -73,6 +73,13 @@ namespace Sync.Tests
             lists.RemoveSingleEntryFromUncheckedXML("/docs/b.txt");
 
             Assert.Equal(new SortedDictionary<string, string> { { "/docs/c.txt", "Unchecked" } }, lists.GetUncheckedFullList());
+
+            //a list that can never be opened gives its error back instead of being retried forever
+            string listPath = Path.Combine(UserFolder, "UnSel_" + Environment.UserName + ".config");
+            File.Delete(listPath);
+            Directory.CreateDirectory(listPath);
+            Assert.IsType<UnauthorizedAccessException>(ErrorOf(() => lists.GetUncheckedFullList()));
+            Assert.IsType<UnauthorizedAccessException>(ErrorOf(() => lists.RemoveSingleEntryFromUncheckedXML("/docs/c.txt")));
         }
 
         [Fact]
