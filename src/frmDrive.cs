@@ -696,6 +696,7 @@ namespace Sync
                           if (filterLoop >= 100)
                           {
                               TraceWriter.Write(TraceWriter.TraceType.FAILURE, "###  Backup file deletion failed for  : " + Path.GetFileName(Configurationfilepath) + " Loop: " + filterLoop + Environment.NewLine + "Exception: " + ex.Message + Environment.NewLine + ex.StackTrace);
+                              break;
                           }
                       }
                   }
@@ -713,6 +714,7 @@ namespace Sync
                           if (filterLoop >= 100)
                           {
                               TraceWriter.Write(TraceWriter.TraceType.FAILURE, "###Backup file write failed for : " + Path.GetFileName(Configurationfilepath) + " Loop: " + filterLoop + Environment.NewLine + "Exception: " + ex.Message + Environment.NewLine + ex.StackTrace);
+                              break;
                           }
                       }
                   }
@@ -747,6 +749,7 @@ namespace Sync
                                   if (filterCopyLoop >= 100)
                                   {
                                       TraceWriter.Write(TraceWriter.TraceType.FAILURE, "### Backup file Retrieving failed during Copy  : " + Path.GetFileName(Configurationfilepath) + " Loop: " + filterCopyLoop + Environment.NewLine + "Exception: " + ex.Message + Environment.NewLine + ex.StackTrace);
+                                      break;
                                   }
                               }
                           }
