@@ -563,6 +563,8 @@ namespace Sync
                }
                catch (System.Configuration.ConfigurationErrorsException ex)
                {
+                   if (attempt == MaximumRetriesForWrite - 1)
+                       throw;
                    if (ex.Message.Contains("Root element is missing"))
                    {
                        try
@@ -627,6 +629,8 @@ namespace Sync
                }
                catch (Exception )
                {
+                   if (attempt == MaximumRetriesForWrite - 1)
+                       throw;
                    config= null;
                    System.Threading.Thread.Sleep(10);
                    Application.DoEvents();
