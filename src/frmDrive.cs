@@ -72,16 +72,14 @@ namespace Sync
 
             private string SingleStatusReadFromUncheckedXMLListWhereAndWhat(string xmlPath, string keyFilePath)
             {
-                string keyTobeRead = MainReaderWriterofConfigurationFiles.Read(xmlPath, keyFilePath);       
-                return keyTobeRead;
+                return MainReaderWriterofConfigurationFiles.Read(xmlPath, keyFilePath);
             }
 
             private bool SingleStatusWriteToUncheckedXMLListWhereAndWhat(string xmlPath, string keyFilePath, string statusOfFile)
             {
                 try
                 {
-                    string path2WriteUncheckedList = xmlPath;
-                    MainReaderWriterofConfigurationFiles.Write(path2WriteUncheckedList, keyFilePath, statusOfFile);
+                    MainReaderWriterofConfigurationFiles.Write(xmlPath, keyFilePath, statusOfFile);
                     return true;
                 }
                 catch (Exception ex)
@@ -251,14 +249,12 @@ namespace Sync
             public SortedDictionary<string,string> GetUncheckedFullList()
             {
                 //function to get the full lsit of selective sync
-                string Configurationfilepath = XmlPathUnSelectedList;
-                return FullListWhereAndWhat(Configurationfilepath);
+                return FullListWhereAndWhat(XmlPathUnSelectedList);
             }
 
             public SortedDictionary<string, string> GetServerFullList()
             {
-                string Configurationfilepath = XmlPathServerList;
-                return FullListWhereAndWhat(Configurationfilepath);
+                return FullListWhereAndWhat(XmlPathServerList);
             }
 
             public void UnSelectedWrite(SortedDictionary<string, string> unSelected)
