@@ -795,7 +795,6 @@ namespace Sync
         {
             if (cipherstring.Length > 0)
             {
-                bool UseHashing = true;
                 byte[] keyArray;
                 byte[] cipherArray;
 
@@ -808,26 +807,25 @@ namespace Sync
                 {
                    return cipherstring;
                 }
-                string key = SecurityKey;
 
                 //decryption logic
-                if (UseHashing && strEncType != "TDS_NOHASH")
+                if (strEncType != "TDS_NOHASH")
                 {
                     try
                     {
                         MD5CryptoServiceProvider hashmd5 = new MD5CryptoServiceProvider();
-                        keyArray = hashmd5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(key));
+                        keyArray = hashmd5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(SecurityKey));
                         hashmd5.Clear();
                     }
                     catch (Exception ex)
                     {
                         TraceWriter.Write(TraceWriter.TraceType.FAILURE, "Caught Decrypt() \n" + ex.Message + "\n" + ex.StackTrace);
-                        keyArray = System.Text.Encoding.UTF8.GetBytes(key);
+                        keyArray = System.Text.Encoding.UTF8.GetBytes(SecurityKey);
                     }
                 }
                 else
                 {
-                    keyArray = System.Text.Encoding.UTF8.GetBytes(key);
+                    keyArray = System.Text.Encoding.UTF8.GetBytes(SecurityKey);
                 }
 
                 TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider();
@@ -854,28 +852,26 @@ namespace Sync
             {
                 byte[] keyArray;
                 byte[] encryptArray = UTF8Encoding.UTF8.GetBytes(Toencrypt);
-                bool UseHashing = true;
-                string key = SecurityKey;
 
                 #region encryption logic
 
-                if (UseHashing && strEncType != "TDS_NOHASH")
+                if (strEncType != "TDS_NOHASH")
                 {
                     try
                     {
                         MD5CryptoServiceProvider hashmd5 = new MD5CryptoServiceProvider();
-                        keyArray = hashmd5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(key));
+                        keyArray = hashmd5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(SecurityKey));
                         hashmd5.Clear();
                     }
                     catch (Exception ex)
                     {
                         TraceWriter.Write(TraceWriter.TraceType.FAILURE, "Caught Encrypt() \n" + ex.Message + "\n" + ex.StackTrace);
-                        keyArray = System.Text.Encoding.UTF8.GetBytes(key);
+                        keyArray = System.Text.Encoding.UTF8.GetBytes(SecurityKey);
                     }
                 }
                 else
                 {
-                    keyArray = System.Text.Encoding.UTF8.GetBytes(key);
+                    keyArray = System.Text.Encoding.UTF8.GetBytes(SecurityKey);
                 }
 
                 TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider();
@@ -887,7 +883,7 @@ namespace Sync
                 byte[] resultArray = cTransform.TransformFinalBlock(encryptArray, 0, encryptArray.Length);
                 tdes.Clear();
 
-                return Convert.ToBase64String(resultArray, 0, resultArray.Length).ToString();
+                return Convert.ToBase64String(resultArray, 0, resultArray.Length);
 
                 #endregion
             }
