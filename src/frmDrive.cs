@@ -516,8 +516,8 @@ namespace Sync
            int MaximumRetriesForWrite = 5;
            System.Configuration.ExeConfigurationFileMap map = new System.Configuration.ExeConfigurationFileMap();
            map.ExeConfigFilename = Configurationfilepath;
-           bool retywrite = false;
-           for (int attempt = 0; attempt < MaximumRetriesForWrite && retywrite == false; attempt++)
+           bool written = false;
+           for (int attempt = 0; attempt < MaximumRetriesForWrite && written == false; attempt++)
            {
                System.Configuration.Configuration config;
                try
@@ -555,7 +555,7 @@ namespace Sync
                    config.Save(System.Configuration.ConfigurationSaveMode.Modified);
                    System.Configuration.ConfigurationManager.RefreshSection("AppSettings");
                    map = null; config = null;
-                   retywrite = true;
+                   written = true;
                }
                catch (System.Configuration.ConfigurationErrorsException ex)
                {
